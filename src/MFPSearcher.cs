@@ -69,6 +69,9 @@ namespace Cylarel.Solution.Network
         /// <value>A default timeout value.</value> 
         public int DefaultTimeout = 3000;
 
+        /// <value>An address where a search request is sent.</value>
+        public IPAddress BroadcastAddress = IPAddress.Broadcast;
+
         /// <summary>
         /// A callback function is called when a MFP is found 
         /// and sends a message(as SNMP) about device's system description.
@@ -192,7 +195,7 @@ namespace Cylarel.Solution.Network
                     stopper.Start();
 
                     // send message
-                    EndPoint remoteBroadcast = new IPEndPoint(IPAddress.Broadcast, SnmpPort);
+                    EndPoint remoteBroadcast = new IPEndPoint(m_searcher.BroadcastAddress, SnmpPort);
                     // A single broadcast query; devices that miss it are not asked again within
                     // this search.
                     sock.SendTo(Request, remoteBroadcast);
