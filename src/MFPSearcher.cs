@@ -129,9 +129,10 @@ namespace Cylarel.Solution.Network
         /// <param name="timeout">A waiting time to receive a response from remote device.</param>
         public void Start( int timeout )
         {
-            // Signals any running search to end before the new one starts, since both share the
-            // same worker and event.
+            // Signals any running search to end. The new search gets a worker, and so an event,
+            // of its own, which the ending search can no longer set.
             Stop();
+            m_workerObject = new Worker( this );
 
             // Each search runs on a new thread. The timeout is passed as an object and cast back
             // to int in DoWork.

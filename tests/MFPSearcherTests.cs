@@ -50,6 +50,7 @@ namespace Cylarel.Solution.Network.Tests
         private Stopwatch m_clock = Stopwatch.StartNew();
         private SemaphoreSlim m_foundSignal = new SemaphoreSlim( 0 );
         private SemaphoreSlim m_completedSignal = new SemaphoreSlim( 0 );
+        private ManualResetEventSlim m_foundGate = new ManualResetEventSlim( true );
 
         public MFPSearcherTests()
         {
@@ -61,6 +62,7 @@ namespace Cylarel.Solution.Network.Tests
                 lock ( m_found )
                     m_found.Add( e );
                 m_foundSignal.Release();
+                m_foundGate.Wait();
             };
             m_searcher.OnCompleted += delegate()
             {
@@ -92,6 +94,25 @@ namespace Cylarel.Solution.Network.Tests
             m_searcher.Stop();
 
             Assert.True( m_completedSignal.Wait( timeout / 10 ) );
+        }
+
+        [Fact]
+        public void StartDuringASearchEndsItAndRunsTheNewSearchForItsOwnTimeout()
+        {
+            const int timeout = 3000;
+            m_foundGate.Reset(); // holds the first search in OnFound until the second has begun
+            m_searcher.Start( 30000 );
+            Assert.True( m_foundSignal.Wait( 5000 ) );
+
+            long restarted = m_clock.ElapsedMilliseconds;
+            m_searcher.Start( timeout );
+            Thread.Sleep( 300 );
+            m_foundGate.Set();
+
+            Assert.True( m_completedSignal.Wait( timeout / 10 ) );
+            Assert.True( m_completedSignal.Wait( timeout * 2 ) );
+            Assert.True( m_completed[1] - restarted >= timeout * 9 / 10,
+                "the new search ended after " + ( m_completed[1] - restarted ) + " ms" );
         }
 
         [Fact]
