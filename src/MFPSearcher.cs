@@ -184,7 +184,7 @@ namespace Cylarel.Solution.Network
                 {
                     m_event.Reset();
                     // Without a found handler there is nothing to report, so no query is sent and
-                    // Stopper is never started. The finally block still runs.
+                    // Stopper is never started. The finally block still runs and closes the socket.
                     if ( m_searcher.OnFound == null )
                         return;
 
@@ -206,7 +206,8 @@ namespace Cylarel.Solution.Network
                     {
                         // Blocks until a datagram arrives. The loop condition is only checked
                         // between datagrams, so after Stop or the timeout the loop ends through
-                        // the SocketException raised when Stopper closes the socket.
+                        // the SocketException or ObjectDisposedException raised when Stopper has
+                        // closed the socket.
                         int size = sock.ReceiveFrom(recvBuffer, ref localIP);
                         String sysName = ParseMessages(recvBuffer, size);
                         string descr;
@@ -227,12 +228,16 @@ namespace Cylarel.Solution.Network
                 catch ( SocketException )
                 {
                 }
+                catch ( ObjectDisposedException )
+                {
+                }
                 finally
                 {
-                    // Setting the event here wakes Stopper early when the loop exits for any
-                    // reason, so the socket is closed at once instead of after the full timeout.
+                    // The socket is closed here, and setting the event wakes Stopper early when
+                    // the loop exits for any reason, instead of after the full timeout.
                     // OnCompleted is raised even when no listener was attached or the search was
                     // stopped.
+                    sock.Close();
                     m_event.Set();
                     if (m_searcher.OnCompleted != null)
                         m_searcher.OnCompleted();

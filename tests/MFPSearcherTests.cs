@@ -75,7 +75,11 @@ namespace Cylarel.Solution.Network.Tests
         [Fact]
         public void SearchReportsTheRegisteredDeviceThenCompletes()
         {
+            m_foundGate.Reset(); // a handler still running when the timeout closes the socket
             m_searcher.Start( 1000 );
+            Assert.True( m_foundSignal.Wait( 5000 ) );
+            Thread.Sleep( 1500 );
+            m_foundGate.Set();
 
             Assert.True( m_completedSignal.Wait( 5000 ) );
             FoundEventArg found = Assert.Single( m_found );
