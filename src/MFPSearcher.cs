@@ -191,7 +191,7 @@ namespace Cylarel.Solution.Network
                     // Sized to the socket's receive buffer so a single datagram fits without
                     // truncation.
                     byte[] recvBuffer   = new byte[sock.ReceiveBufferSize];
-                    EndPoint localIP    = new IPEndPoint(IPAddress.Any, 0);
+                    EndPoint remoteIP   = new IPEndPoint(IPAddress.Any, 0);
                     Thread stopper = new Thread( new Stopper( sock, timeout, m_event).Start);
                     stopper.Start();
 
@@ -208,7 +208,7 @@ namespace Cylarel.Solution.Network
                         // between datagrams, so after Stop or the timeout the loop ends through
                         // the SocketException or ObjectDisposedException raised when Stopper has
                         // closed the socket.
-                        int size = sock.ReceiveFrom(recvBuffer, ref localIP);
+                        int size = sock.ReceiveFrom(recvBuffer, ref remoteIP);
                         String sysName = ParseMessages(recvBuffer, size);
                         string descr;
 
@@ -217,11 +217,11 @@ namespace Cylarel.Solution.Network
                         // not from the reply.
                         if (m_searcher.m_target.TryGetValue(sysName, out descr))
                         {
-                            IPEndPoint localEP = (IPEndPoint)localIP;
+                            IPEndPoint remoteEP = (IPEndPoint)remoteIP;
                             // Raised on the worker thread, not the caller's thread. Windows Forms
                             // handlers must marshal to the UI thread before touching controls.
-                            m_searcher.OnFound((new FoundEventArg(localEP.Address.ToString(),
-                                                               sysName, descr)));
+                            m_searcher.OnFound(new FoundEventArg(remoteEP.Address.ToString(),
+                                                              sysName, descr));
                         }
                     }
                 }
